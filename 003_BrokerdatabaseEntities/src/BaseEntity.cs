@@ -1,0 +1,10 @@
+namespace Broker.database.Entities
+{
+    /// <summary>
+    /// Shared base: every entity gets an int Id as its key.
+    /// </summary>
+    public class BaseEntity
+    {
+        public int Id { get; set; }
+    }
+}

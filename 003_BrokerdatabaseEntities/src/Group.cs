@@ -1,0 +1,10 @@
+namespace Broker.database.Entities
+{
+    /// <summary>
+    /// Named group that endpoints join through EndpointGroup.
+    /// </summary>
+    public class Group : BaseEntity
+    {
+        public string Name { get; set; }
+    }
+}

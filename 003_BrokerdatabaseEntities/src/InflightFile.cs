@@ -1,0 +1,14 @@
+using Broker.database.Attributes;
+
+
+namespace Broker.database.Entities
+{
+    /// <summary>
+    /// Marks a file hash as being moved for one profile.
+    /// </summary>
+    public class InflightFile : BaseEntity
+    {
+        public string FileHash { get; set; }
+        public string ProfileId { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+using Broker.database.Attributes;
+
+
+namespace Broker.database.Entities
+{
+    /// <summary>
+    /// Key stays plain for lookups; only Value is encrypted.
+    /// </summary>
+    public class SecureFileMetadata : BaseEntity
+    {
+        public int SecureFileId { get; set; }
+        public string Key { get; set; }
+        [Sensitive]
+        public string Value { get; set; }
+    }
+}

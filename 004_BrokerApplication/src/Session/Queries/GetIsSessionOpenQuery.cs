@@ -1,0 +1,7 @@
+using MediatR;
+
+namespace Broker.Application.Session.Queries;
+
+public class GetIsSessionOpenQuery : IRequest<bool>
+{
+}

@@ -1,7 +1,7 @@
 using Broker.database.Attributes;
 using System;
 
-namespace Broker.database.Entities
+namespace Broker.Domain.Entities
 {
     /// <summary>
     /// Rows for a call to run later; the name and payload are stored marked sensitive, so both are

@@ -1,4 +1,4 @@
-namespace Broker.database.Entities
+namespace Broker.Domain.Entities
 {
     /// <summary>
     /// Shared base: every entity gets an int Id as its key.

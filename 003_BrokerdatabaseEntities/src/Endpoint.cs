@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Broker.database.Entities
+namespace Broker.Domain.Entities
 {
     public class Endpoint : BaseEntity
     {

@@ -1,4 +1,4 @@
-namespace Broker.database.Entities
+namespace Broker.Domain.Entities
 {
     /// <summary>
     /// Join row linking one Endpoint to one Group; EndpointId and GroupId are the foreign keys.

@@ -1,4 +1,4 @@
-namespace Broker.database.Entities
+namespace Broker.Domain.Entities
 {
     /// <summary>
     /// Named group that endpoints join through EndpointGroup.

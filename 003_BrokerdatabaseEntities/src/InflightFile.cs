@@ -1,7 +1,7 @@
 using Broker.database.Attributes;
 
 
-namespace Broker.database.Entities
+namespace Broker.Domain.Entities
 {
     /// <summary>
     /// Marks a file hash as being moved for one profile.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Broker.database.Attributes;
 
-namespace Broker.database.Entities
+namespace Broker.Domain.Entities
 {
     public class SecureFile : BaseEntity
     {
@@ -38,6 +38,9 @@ namespace Broker.database.Entities
         public int FailedSyncAttempts { get; set; }
         public bool PreventFutureSyncAttempts { get; set; }
         public bool IsFullySynchronised { get; set; }
+        public DateTime? KeepHotUntil { get; set; }
+        public bool ToBeDeleted { get; set; }
+        public bool StoredViaDeferredSave { get; set; }
 
     }
 }

@@ -1,6 +1,6 @@
 using System;
 
-namespace Broker.database.Entities
+namespace Broker.Domain.Entities
 {
     /// <summary>
     /// One row per endpoint that holds a copy of a SecureFile.

@@ -1,7 +1,7 @@
 using Broker.database.Attributes;
 
 
-namespace Broker.database.Entities
+namespace Broker.Domain.Entities
 {
     /// <summary>
     /// Key stays plain for lookups; only Value is encrypted.

@@ -1,6 +1,6 @@
 using System;
 
-namespace Broker.database.Entities
+namespace Broker.Domain.Entities
 {
     public class Session : BaseEntity
     {

@@ -1,4 +1,4 @@
-namespace Broker.database.Entities
+namespace Broker.Domain.Entities
 {
     public class Setting : BaseEntity
     {

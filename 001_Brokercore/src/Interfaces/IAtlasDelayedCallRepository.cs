@@ -1,4 +1,4 @@
-using Broker.database.Entities;
+using Broker.Domain.Entities;
 using System.Collections.Generic;
 
 namespace Broker.core.Interfaces

@@ -1,5 +1,5 @@
 using Broker.core.Interfaces.Concrete;
-using Broker.database.Entities;
+using Broker.Domain.Entities;
 
 namespace Broker.core.Interfaces
 {

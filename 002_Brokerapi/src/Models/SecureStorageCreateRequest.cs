@@ -1,4 +1,3 @@
-using Broker.Domain.Entities.Enum;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

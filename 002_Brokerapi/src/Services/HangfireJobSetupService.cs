@@ -1,20 +1,14 @@
-using Broker.Application.SecureStorage.Command.Post;
-using Broker.database;
-using Broker.Domain.Entities;
 using Hangfire;
-using Hangfire.SqlServer;
 using Hangfire.Storage;
 using Hangfire.Storage.Monitoring;
+using Broker.Application.BackgroundServices.Commands;
 using MediatR;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Serilog;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.EntityFrameworkCore.Internal;
-using Broker.Application.Resiliency;
 
 namespace Broker.api.Services
 {
@@ -29,8 +23,8 @@ namespace Broker.api.Services
             _configuration = configuration;
         }
         /// <summary>
-        /// Runs once at startup: clears every recurring job in Hangfire storage, then registers the
-        /// retry and cleanup jobs, so only these two remain scheduled.
+        /// Runs once at startup: clears every recurring job in Hangfire storage, then registers one
+        /// recurring job per background command, so only these remain scheduled.
         /// </summary>
         protected override async Task ExecuteAsync(CancellationToken stoppingToken)
         {
@@ -43,13 +37,22 @@ namespace Broker.api.Services
 
             // The job id is the command type name, which is also the configuration key for its
             // interval, so renaming the class changes both.
-            RecurringJob.AddOrUpdate(nameof(SecureStoragePostCommand),
-                                () => mediator.Send(new SecureStoragePostCommand { RetryFlag = true }, stoppingToken),
-                                GetCronExpression(nameof(SecureStoragePostCommand), 5));
+            AddOrUpdate<BuildHotFileCacheCommand>(mediator, stoppingToken);
+            AddOrUpdate<HealthCheckPublishCommand>(mediator, stoppingToken);
+            AddOrUpdate<ProfilePublishCommand>(mediator, stoppingToken);
+            AddOrUpdate<PublishDelayedCallsCommand>(mediator, stoppingToken);
+            AddOrUpdate<RemoveExpiredFilesCommand>(mediator, stoppingToken);
+            AddOrUpdate<RetryDeleteCommand>(mediator, stoppingToken);
+            AddOrUpdate<SyncFilesCommand>(mediator, stoppingToken);
+            AddOrUpdate<UpdateEndpointOnlineStatusCommand>(mediator, stoppingToken);
+            AddOrUpdate<ValidateTokenCommand>(mediator, stoppingToken);
+        }
 
-            RecurringJob.AddOrUpdate(nameof(RetryPolicyCleanupCommand),
-                                () => mediator.Send(new RetryPolicyCleanupCommand() { DaysAge=15 }, stoppingToken),
-                                GetCronExpression(nameof(RetryPolicyCleanupCommand), 5));
+        private void AddOrUpdate<TCommand>(IMediator mediator, CancellationToken stoppingToken) where TCommand : IRequest, new()
+        {
+            RecurringJob.AddOrUpdate(typeof(TCommand).Name,
+                                () => mediator.Send(new TCommand(), stoppingToken),
+                                GetCronExpression(typeof(TCommand).Name, 5));
         }
 
         /// <summary>

@@ -1,6 +1,6 @@
 using Broker.core.Interfaces;
 using Broker.database;
-using Broker.database.Entities;
+using Broker.Domain.Entities;
 
 namespace Broker.core.Interfaces.Concrete
 {

@@ -70,8 +70,8 @@ namespace Broker.Application.BackgroundServices.Commands
                 
                 var fileData = await _fileRetriever.Retrieve(secureFile.BackendIdentifier, secureFile.EncryptedFileHash, cancellationToken, nodes);
                 
-                // The cache stores the file content Base64 encoded.
-                await _hotCache.Store(secureFile.FileIdentifier, fileData.Data.Base64Encode(), cancellationToken);
+                // Retrieve's data is already the Base64 form the cache stores.
+                await _hotCache.Store(secureFile.FileIdentifier, fileData.Data, cancellationToken);
             }
             catch (Exception e)
             {

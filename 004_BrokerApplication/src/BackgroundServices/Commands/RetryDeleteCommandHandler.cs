@@ -55,9 +55,9 @@ namespace Broker.Application.BackgroundServices.Commands
                 finally
                 {
                     // This runs even when the delete throws, so a record whose locations are
-                    // already gone is still removed.
+                    // already gone is still removed, unless the delete removed it already.
                     var hasLocations = await _dbContext.SecureFileLocations.AnyAsync(_ => _.SecureFileId == file.Id);
-                    if (!hasLocations)
+                    if (!hasLocations && await _dbContext.SecureFiles.AnyAsync(_ => _.Id == file.Id))
                     {
                         _dbContext.SecureFiles.Remove(file);
                         // Saving per file keeps each removal independent of later failures.

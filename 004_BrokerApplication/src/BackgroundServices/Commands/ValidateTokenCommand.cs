@@ -1,5 +1,4 @@
 using Broker.Application.Common.Exceptions;
-using Broker.Application.Common.Helpers;
 using Broker.Application.Common.Interfaces;
 using MediatR;
 

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using MediatR;
 
 namespace Broker.Application.Common.BackgroundWorker
@@ -15,13 +16,13 @@ namespace Broker.Application.Common.BackgroundWorker
             Mediator = mediator;
         }
         
-        public void Send(IRequest command)
+        public Task Send(IRequest command)
         {
             // Guards against a setter that replaced the mediator with null.
             if (Mediator == null) throw new Exception("Mediator not initialized");
             
-            // The send is not awaited, so failures inside the handler do not reach the caller.
-            Mediator.Send(command);
+            // The job awaits the handler, so its scope (and DbContext) outlives the handler's work.
+            return Mediator.Send(command);
         }
     }
 }

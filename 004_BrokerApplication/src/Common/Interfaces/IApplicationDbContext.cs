@@ -15,13 +15,13 @@ namespace Broker.Application.Common.Interfaces
         DbSet<SecureFileMetadata> SecureFileMetadata { get; }
         DbSet<SecureFileLocation> SecureFileLocations { get; }
         DbSet<Setting> Settings { get; }
-        DbSet<Session> Sessions { get; }
+        DbSet<Domain.Entities.Session> Sessions { get; }
         DbSet<AtlasDelayedCall> AtlasDelayedCalls { get; }
         DbSet<Endpoint> Endpoints { get; }
         DbSet<Group> Groups { get; }
         DbSet<EndpointGroup> EndpointGroups { get; }
         DbSet<InflightFile> InflightFiles { get; }
 
-        Task<int> SaveChangesAsync(CancellationToken cancellationToken);
+        Task<int> SaveChangesAsync(CancellationToken cancellationToken = default);
     }
 }

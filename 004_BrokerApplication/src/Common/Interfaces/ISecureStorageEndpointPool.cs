@@ -8,7 +8,7 @@ namespace Broker.Application.Common.Interfaces
     /// </summary>
     public interface ISecureStorageEndpointPool
     {
-        IEnumerable<INimbusClient> GetEndpoints(string group);
+        IEnumerable<INimbusClient> GetEndpoints(string group = null);
         Task UpdateOnlineStatus();
         /// <summary>
         /// Latency is optional and defaults to null.

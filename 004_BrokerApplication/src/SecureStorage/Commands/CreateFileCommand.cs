@@ -194,6 +194,10 @@ namespace Broker.Application.SecureStorage.Commands
             _dbContext.SecureFiles.Add(secureFile);
             await _dbContext.SaveChangesAsync(cancellationToken);
 
+            foreach (var metadata in saveModel.Metadata ?? new Dictionary<string, string>())
+                _dbContext.SecureFileMetadata.Add(new SecureFileMetadata { SecureFileId = secureFile.Id, Key = metadata.Key, Value = metadata.Value });
+            await _dbContext.SaveChangesAsync(cancellationToken);
+
             return secureFile;
         }
     }

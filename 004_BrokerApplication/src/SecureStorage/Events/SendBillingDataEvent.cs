@@ -27,7 +27,7 @@ namespace Broker.Application.SecureStorage.Events {
             _atlasClient = atlasClient;
         }
 
-        public async Task<Unit> Handle(SendBillingDataEvent notification, CancellationToken cancellationToken)
+        public async Task Handle(SendBillingDataEvent notification, CancellationToken cancellationToken)
         {
             try {
                 // Tuple order is endpoint id, billing code, byte count as text, description, then
@@ -41,7 +41,7 @@ namespace Broker.Application.SecureStorage.Events {
                 // When the post returns false, the usage record is stored below as a delayed call
                 // so billing can be retried later; returning here skips that queueing.
                 if (await _atlasClient.PostBillingData(billingObject, CancellationToken.None))
-                    return Unit.Value;
+                    return;
                 // CallData holds the same five-item tuple serialized to JSON, so a retry can
                 // rebuild the identical billing payload.
                 _dbContext.AtlasDelayedCalls.Add(new AtlasDelayedCall() { CreatedDate = DateTime.UtcNow, CallName = "BillingAdditional", CallData = JsonConvert.SerializeObject(billingObject) });
@@ -49,8 +49,6 @@ namespace Broker.Application.SecureStorage.Events {
             } catch (Exception e) {
                 Log.Error(e, "Error processing billing data");
             }
-
-            return Unit.Value;
         }
     }
 }

@@ -46,7 +46,7 @@ public class SubscribeCommandHandler : SubscribeBase, IRequestHandler<SubscribeC
         }
 
         Log.Debug("Checking profile identifier with Atlas");
-        if (_atlasClient.RetrieveProfile(request.ProfileIdentifier!, CancellationToken.None) is null)
+        if (await _atlasClient.RetrieveProfile(request.ProfileIdentifier!, CancellationToken.None) is null)
         {
             throw new Exception("Unknown profile");
         }

@@ -51,7 +51,7 @@ namespace Broker.api
             // Deferred commands travel as IRequest, so their type names go with the job arguments.
             services.AddHangfire(configuration => configuration
                 .UseSerializerSettings(new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects })
-                .UseSQLiteStorage(_configuration.GetConnectionString("HangfireDatabase")));
+                .UseSQLiteStorage(_configuration.GetConnectionString("HangfireDatabase"), new SQLiteStorageOptions { QueuePollInterval = TimeSpan.FromSeconds(1) }));
             services.AddHangfireServer();
             services.AddScoped<HangfireInstance>();
 

@@ -108,7 +108,7 @@ namespace Broker.Application.Common.Concrete
                                 using (var cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Read))
                                 {
                                     var plainTextBytes = new byte[cipherTextBytes.Length];
-                                    var decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                                    var decryptedByteCount = cryptoStream.ReadAtLeast(plainTextBytes, plainTextBytes.Length, false);
                                     memoryStream.Close();
                                     cryptoStream.Close();
                                     return Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);

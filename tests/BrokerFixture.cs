@@ -7,6 +7,8 @@ using Broker.api.Helpers;
 using Broker.Application.Common.Concrete;
 using Broker.Application.Common.Extensions;
 using Broker.Application.Common.Interfaces;
+using Hangfire;
+using Hangfire.Storage;
 using MediatR;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
@@ -27,6 +29,7 @@ public class BrokerFixture : IAsyncLifetime
     public const string C = "c4e5f6a7-2b3c-4d5e-9f60-718293a4b5c6";
 
     public IWebHost Host { get; private set; } = null!;
+    public List<RecurringJobDto> RecurringJobs { get; private set; } = null!;
     public HttpClient Client { get; private set; } = null!;
     public string Folder { get; } = Path.Combine(Path.GetTempPath(), "broker-tests-" + Guid.NewGuid());
     public IConfiguration Configuration { get; } = new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory).AddJsonFile("appsettings.json").Build();
@@ -48,6 +51,12 @@ public class BrokerFixture : IAsyncLifetime
             .UseContentRoot(AppContext.BaseDirectory)
             .Build();
         await Host.StartAsync();
+
+        // The jobs that start scheduled are kept for the start test, then unscheduled, so that no
+        // run of theirs overlaps a test's own.
+        await Eventually(() => Task.FromResult(JobStorage.Current.GetConnection().GetRecurringJobs().Count == 9));
+        RecurringJobs = JobStorage.Current.GetConnection().GetRecurringJobs();
+        RecurringJobs.ForEach(job => RecurringJob.RemoveIfExists(job.Id));
 
         Client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
         {

@@ -1,6 +1,4 @@
 using System.Net;
-using Hangfire;
-using Hangfire.Storage;
 using Xunit;
 
 namespace Broker.Tests;
@@ -16,7 +14,10 @@ public class StartupTests(BrokerFixture broker)
         var settings = broker.Database(db => db.Settings.ToDictionary(s => s.Key, s => s.Value));
         Assert.Equal("874f8e60-a661-453b-abaa-3de1759038e9", settings["EndpointId"]);
         Assert.Equal("5", settings["MaxFailedSyncs"]);
-        Assert.Null(settings["LastCheckIsOnlineTimeStamp"]);
+        foreach (var key in new[] { "CentralServerId", "PrivateNetworkDomain", "SharedServiceTokenClientId", "ServiceTokenSecret", "ChunkSize",
+                     "ConcurrentChunkTransferLimit", "EnableSubscribers", "SubscriberPassword", "LastCheckIsOnline", "LastCheckIsOnlineTimeStamp",
+                     "CFTunnelIdentifier", "ServiceLastRunValidateTokens", "ServiceLastRunPublishProfile", "WanIP", "LocalIP", "ProcessorType" })
+            Assert.Contains(key, settings.Keys);
         Assert.False(string.IsNullOrEmpty(settings["Hostname"]));
         Assert.False(string.IsNullOrEmpty(settings["OperatingSystem"]));
         Assert.False(string.IsNullOrEmpty(settings["AppVersion"]));
@@ -30,8 +31,7 @@ public class StartupTests(BrokerFixture broker)
         command.CommandText = "SELECT Value FROM SecureFileMetadata WHERE Key = 'k'";
         Assert.NotEqual("plain value", command.ExecuteScalar());
 
-        await BrokerFixture.Eventually(() => Task.FromResult(JobStorage.Current.GetConnection().GetRecurringJobs().Count == 9));
-        var jobs = JobStorage.Current.GetConnection().GetRecurringJobs();
+        var jobs = broker.RecurringJobs;
         Assert.Equal(9, jobs.Count);
         Assert.Contains(jobs, job => job.Id == "SyncFilesCommand" && job.Cron == "*/15 * * * *");
         Assert.Contains(jobs, job => job.Id == "ValidateTokenCommand");

@@ -1,7 +1,14 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Broker.api.Filters;
 using Broker.Domain.Entities;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Abstractions;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Broker.Tests;
@@ -39,6 +46,22 @@ public class StatusAndCommsTests(BrokerFixture broker)
         Assert.Equal(HttpStatusCode.OK, (await read).Status);
 
         Assert.False(await broker.Client.GetFromJsonAsync<bool>("LocalPoller/IsSessionOpen"));
+    }
+
+    [Fact]
+    public void LocalPollerRefusesCallersOffLoopback()
+    {
+        using var scope = broker.Host.Services.CreateScope();
+        var filter = scope.ServiceProvider.GetRequiredService<LocalConnectionOnlyActionFilter>();
+        ActionExecutingContext CallFrom(string address)
+        {
+            var httpContext = new DefaultHttpContext();
+            httpContext.Connection.RemoteIpAddress = IPAddress.Parse(address);
+            return new ActionExecutingContext(new ActionContext(httpContext, new RouteData(), new ActionDescriptor()), new List<IFilterMetadata>(), new Dictionary<string, object?>(), null!);
+        }
+
+        filter.OnActionExecuting(CallFrom("127.0.0.1"));
+        Assert.Throws<UnauthorizedAccessException>(() => filter.OnActionExecuting(CallFrom("192.0.2.10")));
     }
 
     [Fact]

@@ -30,6 +30,7 @@ cat /etc/ssl/certs/ca-certificates.crt "$run/network.crt" > "$run/ca-bundle.pem"
 if curl -s -o /dev/null --cacert "$run/network.crt" "https://$central.$domain/ConnectionTest/Avaliable" -X POST; then
   echo "stand-in already running"; exit 0
 fi
+pkill -f NetworkStandIn.dll && sleep 1 || true  # one of another checkout, with another certificate
 dotnet build "$here/NetworkStandIn" -o "$run/bin" -v q -nologo >/dev/null
 cd "$run/bin"
 SSL_CERT_FILE="$run/ca-bundle.pem" nohup dotnet NetworkStandIn.dll --CentralServerId "$central" --BrokerPort "$port" \

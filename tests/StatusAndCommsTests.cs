@@ -42,7 +42,10 @@ public class StatusAndCommsTests(BrokerFixture broker)
         Assert.False(await broker.Client.GetFromJsonAsync<bool>("LocalPoller/IsSessionOpen"));
 
         var read = broker.Get(id);
-        Assert.True(await BrokerFixture.Eventually(async () => await broker.Client.GetFromJsonAsync<bool>("LocalPoller/IsSessionOpen"), 10));
+        var seenOpen = false;
+        while (!read.IsCompleted && !seenOpen)
+            seenOpen = await broker.Client.GetFromJsonAsync<bool>("LocalPoller/IsSessionOpen");
+        Assert.True(seenOpen);
         Assert.Equal(HttpStatusCode.OK, (await read).Status);
 
         Assert.False(await broker.Client.GetFromJsonAsync<bool>("LocalPoller/IsSessionOpen"));

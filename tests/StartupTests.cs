@@ -28,7 +28,8 @@ public class StartupTests(BrokerFixture broker)
         using var connection = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={broker.Folder}/broker.db");
         connection.Open();
         var command = connection.CreateCommand();
-        command.CommandText = "SELECT Value FROM SecureFileMetadata WHERE Key = 'k'";
+        command.CommandText = "SELECT Value FROM SecureFileMetadata WHERE Key = $key";
+        command.Parameters.AddWithValue("$key", "k");
         Assert.NotEqual("plain value", command.ExecuteScalar());
 
         var jobs = broker.RecurringJobs;

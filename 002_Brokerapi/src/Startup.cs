@@ -95,8 +95,6 @@ namespace Broker.api
                     setting.Value = setting.DefaultValue;
             }
 
-            dbContext.SaveChanges();
-
             var machineSettings = new Dictionary<string, string>
             {
                 ["Hostname"] = Environment.MachineName,

@@ -30,11 +30,18 @@ cat /etc/ssl/certs/ca-certificates.crt "$run/network.crt" > "$run/ca-bundle.pem"
 if curl -s -o /dev/null --cacert "$run/network.crt" "https://$central.$domain/ConnectionTest/Avaliable" -X POST; then
   echo "stand-in already running"; exit 0
 fi
-pkill -f NetworkStandIn.dll && sleep 1 || true  # one of another checkout, with another certificate
+pidfile=/tmp/broker-network-standin.pid  # outside the checkout, so that every clone finds it
+if [ -f "$pidfile" ]; then  # one of another checkout, with another certificate: ended by its id
+  pid=$(cat "$pidfile")
+  grep -qa NetworkStandIn.dll "/proc/$pid/cmdline" 2>/dev/null && kill "$pid" || true
+  rm -f "$pidfile"
+fi
+for _ in $(seq 30); do (exec 3<>/dev/tcp/127.0.0.1/443) 2>/dev/null || break; sleep 1; done
 dotnet build "$here/NetworkStandIn" -o "$run/bin" -v q -nologo >/dev/null
 cd "$run/bin"
 SSL_CERT_FILE="$run/ca-bundle.pem" nohup dotnet NetworkStandIn.dll --CentralServerId "$central" --BrokerPort "$port" \
   --CertificateFile "$run/network.crt" --KeyFile "$run/network.key" > "$run/network.log" 2>&1 &
+echo $! > "$pidfile"
 for _ in $(seq 60); do
   curl -s -o /dev/null --cacert "$run/network.crt" -X POST "https://$central.$domain/ConnectionTest/Avaliable" && { echo "stand-in started"; exit 0; }
   sleep 1

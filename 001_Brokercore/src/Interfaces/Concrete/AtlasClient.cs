@@ -136,8 +136,6 @@ namespace Broker.core.Interfaces.Concrete
                 restRequest.AddHeader(header.Key, header.Value);
             }
 
-            restRequest.AddJsonBody(JsonConvert.SerializeObject(profile));
-
             var result = await restClient.ExecuteAsync(restRequest);
             if (result.IsSuccessful == false)
             {
@@ -243,8 +241,8 @@ namespace Broker.core.Interfaces.Concrete
         }
 
         /// <summary>
-        /// Returns null when the server is unavailable or the body deserializes to null. Single
-        /// throws when the search returns zero profiles or more than one.
+        /// Returns null when the server is unavailable, the body deserializes to null or the search
+        /// returns no profile; otherwise the first profile found.
         /// </summary>
         public BriefProfile RetrieveProfile(string endpoint)
         {
@@ -263,7 +261,7 @@ namespace Broker.core.Interfaces.Concrete
             {
                 return null;
             }
-            return profiles.Single();
+            return profiles.FirstOrDefault();
         }
     }
 }

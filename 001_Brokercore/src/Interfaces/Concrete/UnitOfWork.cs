@@ -172,8 +172,8 @@ namespace Broker.core.Interfaces.Concrete
 
         public async Task<AddToSecureStorage> AddToSecureStorage(string payload, Dictionary<string, string> metadata, string restrictToCallingApplication, DateTime? deleteAfter, string group)
         {
-            // The random GUID string is the file's encryption key, and it also serves as the
-            // billing batch reference.
+            // The random GUID string is the file's encryption key; billing gets a batch reference
+            // of its own.
             var payloadKey = Guid.NewGuid().ToString();
             var backendIdentifier = GenerateBackendIdentifier();
             var encryptionIv = _encryptionService.GenerateEncodedRandomEntropy();
@@ -196,7 +196,7 @@ namespace Broker.core.Interfaces.Concrete
 
             // Billing counts every endpoint that accepted the payload, including ones without a
             // local Endpoint row. The quantity is payload.Length, the plaintext's character count.
-            SendBillingData(payloadKey, payload.Length, receivingEndpoints.Count());
+            SendBillingData(Guid.NewGuid().ToString(), payload.Length, receivingEndpoints.Count());
 
             var fileIdentifer = Guid.NewGuid().ToString();
 
@@ -854,7 +854,7 @@ namespace Broker.core.Interfaces.Concrete
 
             try
             {
-                await _coldStorageService.RemoveFromSecureStorage(secureFile.FileHash, secureFile.EncryptedFileHash, new List<string> { profileIdentifier });
+                await _coldStorageService.RemoveFromSecureStorage(secureFile.BackendIdentifier, secureFile.EncryptedFileHash, new List<string> { profileIdentifier });
 
                 // The location row is deleted only after the remote removal returned. Any failure
                 // is logged and swallowed.
@@ -897,6 +897,7 @@ namespace Broker.core.Interfaces.Concrete
             catch (Exception ex)
             {
                 Log.Error(ex, "Unable to store file with hash {0} on endpoint {1}", secureFile.FileHash, profileIdentifier);
+                throw;
             }
         }
 
@@ -1017,7 +1018,7 @@ namespace Broker.core.Interfaces.Concrete
             // this point. isUpdate keeps the record and its metadata even when every copy is gone.
             var removedFromEndpointsCount = await RemoveFromColdStorage(id, isUpdate: true);
 
-            SendBillingData(payloadKey, payload.Length, receivingEndpoints.Count());
+            SendBillingData(Guid.NewGuid().ToString(), payload.Length, receivingEndpoints.Count());
 
             // Replace file hash with new hash
             secureFile.FileHash = filehash;
@@ -1063,6 +1064,12 @@ namespace Broker.core.Interfaces.Concrete
             foreach (var receivingEndpoint in receivingEndpoints)
             {
                 var endpoint = _endpointRepository.Read(m => m.ProfileIdentifier.Equals(receivingEndpoint.ProfileIdentifier)).FirstOrDefault();
+
+                // Receivers with no local Endpoint row get no location row, as when adding a file.
+                if (endpoint == null)
+                {
+                    continue;
+                }
 
                 var secureFileLocation = new SecureFileLocation
                 {

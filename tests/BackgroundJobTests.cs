@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Broker.Application.BackgroundServices.Commands;
 using Broker.Application.Common.Interfaces;
 using Broker.Application.SecureStorage.Events;
@@ -20,6 +21,13 @@ public class BackgroundJobTests(BrokerFixture broker)
         Assert.False(string.IsNullOrEmpty(settings["ServiceTokenClientId"]));
         Assert.False(string.IsNullOrEmpty(settings["CFTunnelIdentifier"]));
         Assert.Contains(settings["CFTunnelIdentifier"], File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "tunnelCredentials.json")));
+
+        // The next join keeps the client id and rotates the secret: the new secret is stored.
+        broker.Database(db => db.Settings.First(s => s.Key == "ServiceLastRunValidateTokens").Value = "");
+        await broker.Send(new ValidateTokenCommand());
+        var rotated = broker.Database(db => db.Settings.ToDictionary(s => s.Key, s => s.Value));
+        Assert.Equal(settings["ServiceTokenClientId"], rotated["ServiceTokenClientId"]);
+        Assert.NotEqual(settings["ServiceTokenSecret"], rotated["ServiceTokenSecret"]);
     }
 
     [Fact]
@@ -77,6 +85,11 @@ public class BackgroundJobTests(BrokerFixture broker)
         var id = await broker.Store(new { Payload = "synced", DestinationGroup = "alpha" });
         int Locations() => broker.Database(db => db.SecureFileLocations.Count(l => l.SecureFileId == db.SecureFiles.Single(f => f.FileIdentifier == id).Id));
         Assert.Equal(2, Locations());
+        // A larger file, synced after the small one through the same client.
+        var large = await broker.Store(new { Payload = new string('s', 300_000), DestinationGroup = "alpha" });
+        var largeHash = broker.Database(db => db.SecureFiles.Single(f => f.FileIdentifier == large).EncryptedFileHash);
+        broker.Database(db => db.SecureFiles.Single(f => f.FileIdentifier == large).LastSyncAttemptAt = DateTime.UtcNow);
+        string Chunks(string endpoint) => Regex.Match(BrokerFixture.NetworkLog(), $@"\[{endpoint}\] EndTransfer {largeHash}: stored as \S+ \((\d+) chunks\)", RegexOptions.IgnoreCase).Groups[1].Value;
 
         await broker.Subscribe(BrokerFixture.C, "alpha");
         try
@@ -84,6 +97,8 @@ public class BackgroundJobTests(BrokerFixture broker)
             await broker.Send(new SyncFilesCommand { DelayBetweenTransferSec = 0 });
             Assert.Equal(3, Locations());
             Assert.True(broker.Database(db => db.SecureFiles.Single(f => f.FileIdentifier == id).IsFullySynchronised));
+            Assert.NotEqual("", Chunks(BrokerFixture.A));
+            Assert.Equal(Chunks(BrokerFixture.A), Chunks(BrokerFixture.C));
 
             await broker.Subscribe(BrokerFixture.C, "gamma");
             await broker.Send(new SyncFilesCommand { DelayBetweenTransferSec = 0 });

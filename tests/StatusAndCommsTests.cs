@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Broker.api.Filters;
+using Broker.Application.Subscribe.Commands;
 using Broker.Domain.Entities;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -109,6 +110,8 @@ public class StatusAndCommsTests(BrokerFixture broker)
         Assert.Equal(HttpStatusCode.InternalServerError, wrongUnsubscribe.StatusCode);
 
         Assert.Equal(HttpStatusCode.InternalServerError, (await broker.Subscribe(Guid.NewGuid().ToString(), "x")).StatusCode);
+        var unknown = await Assert.ThrowsAnyAsync<Exception>(() => broker.Send(new SubscribeCommand { ProfileIdentifier = Guid.NewGuid().ToString(), Groups = new List<string> { "x" }, PasswordHash = broker.PasswordHash }));
+        Assert.Equal("Unknown profile", unknown.Message);
 
         broker.Database(db => db.Settings.First(s => s.Key == "EnableSubscribers").Value = "false");
         try

@@ -19,6 +19,7 @@ var centralServerId = config["CentralServerId"];
 var brokerPort = config["BrokerPort"];
 var endpoints = config.GetSection("Endpoints").Get<string[]>().ToDictionary(id => id, id => new StorageEndpoint(id), StringComparer.OrdinalIgnoreCase);
 var offline = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+var clientIds = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 var json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
 var encryption = new ThreeKeyEncryptionService();
 var brokerClient = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
@@ -81,14 +82,16 @@ async Task Central(HttpContext context, string path, string body)
         case "healthcheck":
             return;
         case "privatenetwork/joinnetwork":
+            // One client id per joining name, kept across joins; each join rotates its secret.
             var tunnelId = Guid.NewGuid().ToString();
+            var fqdn = context.Request.Query["fqdn"].FirstOrDefault() ?? form?["fqdn"];
             await context.Response.WriteAsJsonAsync(new Token
             {
-                ClientId = Guid.NewGuid().ToString(),
+                ClientId = clientIds.GetOrAdd(fqdn ?? "", _ => Guid.NewGuid().ToString()),
                 Secret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)),
                 CloudflareConfiguration = new CloudflareConfiguration
                 {
-                    AccountTag = "stand-in", TunnelID = tunnelId, TunnelName = context.Request.Query["fqdn"].FirstOrDefault() ?? form?["fqdn"],
+                    AccountTag = "stand-in", TunnelID = tunnelId, TunnelName = fqdn,
                     TunnelSecret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))
                 }
             });

@@ -90,7 +90,7 @@ namespace Broker.Application.BackgroundServices.Commands
             }
 
             if (!String.IsNullOrEmpty(response.ClientId) && !String.IsNullOrEmpty(response.Secret) && 
-                currentServiceTokenClientId != response.ClientId && currentServiceTokenSecret != response.ClientId)
+                (currentServiceTokenClientId != response.ClientId || currentServiceTokenSecret != response.Secret))
             {
                 Log.Information("New tokens received from Atlas. Updating System Settings.");
                 // update settings with new token

@@ -152,8 +152,6 @@ namespace Broker.Application.Common.Concrete
                 request.AddHeader(val.Key, val.Value);
             }
 
-            request.AddJsonBody(JsonConvert.SerializeObject(profile));
-
             var response = await client.ExecuteAsync(request, cancellationToken);
             if (!response.IsSuccessful)
                 throw new Exception("Could not publish profile.");
@@ -278,8 +276,8 @@ namespace Broker.Application.Common.Concrete
 
             var response = await client.ExecuteAsync(request, cancellationToken);
             
-            // Single throws unless the search returns exactly one profile.
-            var profiles = JsonConvert.DeserializeObject<List<BriefProfile>>(response.Content)?.Single();
+            // The first profile the search returns, or null when it returns none.
+            var profiles = JsonConvert.DeserializeObject<List<BriefProfile>>(response.Content)?.FirstOrDefault();
 
             return profiles;
 

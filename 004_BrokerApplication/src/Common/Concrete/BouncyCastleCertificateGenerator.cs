@@ -80,8 +80,9 @@ namespace Broker.Application.Common.Concrete
             var certificateGenerator = new X509V3CertificateGenerator();
             certificateGenerator.SetIssuerDN(issuer);
             certificateGenerator.SetSubjectDN(subject);
-            // Every certificate from this method has serial 1, whatever its issuer or subject.
-            certificateGenerator.SetSerialNumber(BigInteger.ValueOf(1));
+            // The serial is a GUID's 16 bytes read as a positive number, so each certificate gets
+            // a different serial.
+            certificateGenerator.SetSerialNumber(new BigInteger(1, Guid.NewGuid().ToByteArray()));
             // The validity period is always one year from now, with no parameter to change it.
             certificateGenerator.SetNotAfter(DateTime.UtcNow.AddYears(1));
             certificateGenerator.SetNotBefore(DateTime.UtcNow);

@@ -174,15 +174,15 @@ namespace Broker.Application.Common.Concrete
                 await using var memoryStream = new MemoryStream(payload.GetBytes());
 
                 // Make sure we're not trying to read more bytes than the file is long
-                if (fileSize < _chunkSize) _chunkSize = Convert.ToInt32(fileSize);
+                var chunkSize = fileSize < _chunkSize ? fileSize : _chunkSize;
 
-                var buffer = new byte[_chunkSize];
+                var buffer = new byte[chunkSize];
 
                 // Prepare for reading
                 memoryStream.Seek(0, SeekOrigin.Begin);
 
                 // Read the first chunk
-                long bytesReadCount = memoryStream.Read(buffer, 0, _chunkSize);
+                long bytesReadCount = memoryStream.Read(buffer, 0, chunkSize);
 
                 // default chunk number to 0
                 var chunkNumber = 0;
@@ -230,7 +230,7 @@ namespace Broker.Application.Common.Concrete
                     }
 
                     // is the next chunk a smaller sized chunk then the buffer?
-                    if (bytesLeft < _chunkSize)
+                    if (bytesLeft < chunkSize)
                     {
                         Log.Debug("Next byte is the last byte to process");
                         // make sure the buffer is sized appropriately
@@ -244,7 +244,7 @@ namespace Broker.Application.Common.Concrete
                     {
                         Log.Debug("Reading next byte");
                         bytesReadCount =
-                            memoryStream.Read(buffer, 0, _chunkSize);
+                            memoryStream.Read(buffer, 0, chunkSize);
                     }
                 }
             }

@@ -89,9 +89,8 @@ namespace Broker.Application.Common.Concrete
                         {
                             // This is bytes per millisecond of the UTF-8 payload. For example,
                             // 5000 bytes in 50 ms gives 100, stored as 10000. An elapsed time of 0
-                            // ms throws a DivideByZeroException, which the catch below handles by
-                            // taking the endpoint offline.
-                            var latency = Encoding.UTF8.GetBytes(data).Length / (decimal)stopWatch.ElapsedMilliseconds;
+                            // ms counts as 1 ms.
+                            var latency = Encoding.UTF8.GetBytes(data).Length / (decimal)Math.Max(1, stopWatch.ElapsedMilliseconds);
                             await _endpointPool.UpdateLastRead(endpoint.ProfileIdentifier, latency * 100);
                             stopWatch.Reset();
                             return new FilePayload

@@ -131,7 +131,7 @@ namespace Broker.Application.Common.Concrete
             var inflight = new InflightFile
             {
                 FileHash = fileHash,
-                ProfileId = senderIdentifier
+                ProfileId = profileIdentifier
             };
 
             _dbContext.InflightFiles.Add(inflight);
@@ -186,7 +186,7 @@ namespace Broker.Application.Common.Concrete
                     throw new Exception("Temporary error when trying to send payload for cold storage");
                 }
 
-                var latency = (Encoding.UTF8.GetBytes(payload).Length/(decimal)timer.ElapsedMilliseconds);
+                var latency = (Encoding.UTF8.GetBytes(payload).Length/(decimal)Math.Max(1, timer.ElapsedMilliseconds));
 
                 await _endpointPool.UpdateLastWrite(endpoint.ProfileIdentifier, latency*100);
 
@@ -198,7 +198,7 @@ namespace Broker.Application.Common.Concrete
             catch (Exception e)
             {
                 Serilog.Log.Error(e, "Unable to send payload to > {0} <", recieverIdentifier);
-                return null;
+                throw;
             }
 
             return receivingEndpoint;

@@ -43,7 +43,7 @@ namespace Broker.Application.Common.Extensions
         public static string GetSha256Hash(this string payload)
         {
             var bytes = Encoding.UTF8.GetBytes(payload);
-            var hash = new SHA256Managed();
+            using var hash = new SHA256Managed();
             var value = BitConverter.ToString(hash.ComputeHash(bytes)).Replace("-", string.Empty);
 
             return value;

@@ -149,6 +149,8 @@ namespace Broker.Application.SecureStorage.Events
             foreach (var receivingEndpoint in receivingEndpoints)
             {
                 var profile = _dbContext.Endpoints.FirstOrDefault(_ => _.ProfileIdentifier.Equals(receivingEndpoint.ProfileIdentifier));
+                if (profile == null)
+                    continue;
                 
                 var secureFileLocation = new SecureFileLocation()
                 {

@@ -24,6 +24,8 @@ public class CompleteSessionCommandHandler : IRequestHandler<CompleteSessionComm
     public async Task<Unit> Handle(CompleteSessionCommand request, CancellationToken cancellationToken)
     {
         var session = await _dbContext.Sessions.FindAsync(new object[] { request.Id }, cancellationToken);
+        if (session == null)
+            throw new Exception("Session not found");
         session.CompletedAt = DateTime.UtcNow;
         await _dbContext.SaveChangesAsync(cancellationToken);
 

@@ -53,6 +53,7 @@ namespace Broker.api.Helpers
       catch (Exception e)
       {
         Log.Error(e, "Unable to determine WAN IP");
+        result = "";
       }
 
       return result;

@@ -131,7 +131,7 @@ namespace Broker.Application.Common.Concrete
             var inflight = new InflightFile
             {
                 FileHash = fileHash,
-                ProfileId = profileIdentifier
+                ProfileId = senderIdentifier
             };
 
             _dbContext.InflightFiles.Add(inflight);

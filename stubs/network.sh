@@ -6,7 +6,7 @@ set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
 run="$here/.run"
 mkdir -p "$run"
-settings="$here/../002_Brokerapi/appsettings.json"
+settings="$here/../Broker.api/appsettings.json"
 read -r domain central broker port < <(python3 - "$settings" <<'PY'
 import json, sys
 c = json.load(open(sys.argv[1]))

@@ -21,9 +21,7 @@ namespace Broker.api.Controllers
     [ResponseCache(NoStore = true)]
     public async Task<bool> IsSessionOpen()
     {
-      var retval = await Mediator.Send(new GetIsSessionOpenQuery { });
-
-      return retval;
+      return await Mediator.Send(new GetIsSessionOpenQuery { });
     }
       
 

@@ -46,12 +46,12 @@ namespace Broker.api.Services
                 using (var scope = _serviceScopeFactory.CreateScope())
                 {
                     //Grab a single instance
-                    var publishState = scope.ServiceProvider.GetRequiredService<ISecureStorageEndpointPool>();
+                    var endpointPool = scope.ServiceProvider.GetRequiredService<ISecureStorageEndpointPool>();
 
                     //Call the update
                     try
                     {
-                        await publishState.UpdateOnlineStatus();
+                        await endpointPool.UpdateOnlineStatus();
                     }
                     catch (Exception ex)
                     {

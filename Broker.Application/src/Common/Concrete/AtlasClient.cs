@@ -96,8 +96,7 @@ namespace Broker.Application.Common.Concrete
                     return null;
                 }
 
-                var responseModel = JsonConvert.DeserializeObject<Token>(response.Content);
-                return responseModel;
+                return JsonConvert.DeserializeObject<Token>(response.Content);
             }
             catch (Exception ex)
             {
@@ -277,9 +276,7 @@ namespace Broker.Application.Common.Concrete
             var response = await client.ExecuteAsync(request, cancellationToken);
             
             // The first profile the search returns, or null when it returns none.
-            var profiles = JsonConvert.DeserializeObject<List<BriefProfile>>(response.Content)?.FirstOrDefault();
-
-            return profiles;
+            return JsonConvert.DeserializeObject<List<BriefProfile>>(response.Content)?.FirstOrDefault();
 
         }
      

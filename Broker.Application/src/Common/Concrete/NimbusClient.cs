@@ -383,9 +383,7 @@ namespace Broker.Application.Common.Concrete
                 
                 // A non-JSON or empty body can make this null or throw. A throw is caught below,
                 // and Send treats a null result as a connection failure.
-                var result = JsonConvert.DeserializeObject<BeginRequestModel>(response.Content);
-                
-                return result;
+                return JsonConvert.DeserializeObject<BeginRequestModel>(response.Content);
             }
             catch (Exception e)
             {
@@ -428,7 +426,7 @@ namespace Broker.Application.Common.Concrete
                                 
                 // A body that does not parse as a bool leaves returnStatus false, so an unexpected
                 // response reads as a failed transfer.
-                var parseSuccess = bool.TryParse(response.Content, out var returnStatus);
+                bool.TryParse(response.Content, out var returnStatus);
                 
                 return returnStatus;
             }
@@ -554,7 +552,7 @@ namespace Broker.Application.Common.Concrete
             }
             // The receiver is expected to answer with a bare true or false. Anything else counts
             // as failure and triggers another attempt.
-            var result = bool.TryParse(response.Content, out var output);
+            bool.TryParse(response.Content, out var output);
             
             return output;
         }
@@ -586,9 +584,7 @@ namespace Broker.Application.Common.Concrete
                     throw new Exception("Error in IsFileAvailableForRecall API Call");
                 }
 
-                var result = JsonConvert.DeserializeObject<FileDetails>(response.Content);
-
-                return result;
+                return JsonConvert.DeserializeObject<FileDetails>(response.Content);
 
             }
             catch (Exception e)

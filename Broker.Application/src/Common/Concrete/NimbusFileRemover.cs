@@ -33,7 +33,7 @@ namespace Broker.Application.Common.Concrete
         public async Task<List<string>> Remove(string fileName, string filehash, IEnumerable<string> profileIdentifiers, CancellationToken cancellationToken)
         {
             var endpoints = _endpointPool.GetEndpoints();
-            var removedFromEndpoints = new List<string>(); ;
+            var removedFromEndpoints = new List<string>();
             if (!endpoints.Any())
             {
                 throw new Exception("No valid cold storage endpoints configured");

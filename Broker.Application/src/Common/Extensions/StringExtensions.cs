@@ -44,9 +44,7 @@ namespace Broker.Application.Common.Extensions
         {
             var bytes = Encoding.UTF8.GetBytes(payload);
             using var hash = new SHA256Managed();
-            var value = BitConverter.ToString(hash.ComputeHash(bytes)).Replace("-", string.Empty);
-
-            return value;
+            return BitConverter.ToString(hash.ComputeHash(bytes)).Replace("-", string.Empty);
         }
 
         public static byte[] GetBytes(this string s)

@@ -35,9 +35,7 @@ namespace Broker.Application.SecureStorage.Commands
 
             if (!request.UseDeferredDelete)
             {
-                var deleteResult = await ProcessSychronousDelete(request.FileIdentifier, cancellationToken);
-                return deleteResult;
-
+                return await ProcessSychronousDelete(request.FileIdentifier, cancellationToken);
             }
 
             await ProcessDeferredDelete(request.FileIdentifier);

@@ -149,7 +149,7 @@ namespace Broker.Application.SecureStorage.Commands
 
         private void ValidateUpdateRequest(UpdateFileCommand request)
         {
-            if (!Guid.TryParse(request.FileIdentifier, out var guidResult))
+            if (!Guid.TryParse(request.FileIdentifier, out _))
                 throw new Exception("Invalid File Identifier Provided");
 
             if (!_dbContext.SecureFiles.Any(_ => _.FileIdentifier.Equals(request.FileIdentifier)))

@@ -122,10 +122,10 @@ namespace Broker.Application.SecureStorage.Events
         private async Task<bool> UpdatePayload(SecureFile secureFile, UpdateFileEvent notification, CancellationToken cancellationToken)
         {
             var backendIdentifier = _fileSender.GenerateBackendIdentifier();
-            var endpoint = _settingRepository.GetSetting("EndpointId").Value;
+            var endpointId = _settingRepository.GetSetting("EndpointId").Value;
 
             Serilog.Log.Information("Storing new data in cold storage {0}", notification.FileIdentifier);
-            var receivingEndpoints = await _fileSender.Store(notification.EncryptedPayload, backendIdentifier, endpoint, notification.DestinationGroup, cancellationToken);
+            var receivingEndpoints = await _fileSender.Store(notification.EncryptedPayload, backendIdentifier, endpointId, notification.DestinationGroup, cancellationToken);
 
             // An empty result means nothing was stored; the old copies and hashes stay as they
             // are.
@@ -134,8 +134,6 @@ namespace Broker.Application.SecureStorage.Events
                 // Requested a destination group that didn't exist?! or network issue
                 return false;
             }
-
-            var receivingEndpointsCount = receivingEndpoints.Count;
 
             Serilog.Log.Information("Removing from cold storage {0}", secureFile.FileHash);
             // IsUpdate marks the delete as part of an update, not a removal of the whole file
@@ -148,14 +146,14 @@ namespace Broker.Application.SecureStorage.Events
             // Add new file locations
             foreach (var receivingEndpoint in receivingEndpoints)
             {
-                var profile = _dbContext.Endpoints.FirstOrDefault(_ => _.ProfileIdentifier.Equals(receivingEndpoint.ProfileIdentifier));
-                if (profile == null)
+                var endpoint = _dbContext.Endpoints.FirstOrDefault(_ => _.ProfileIdentifier.Equals(receivingEndpoint.ProfileIdentifier));
+                if (endpoint == null)
                     continue;
                 
                 var secureFileLocation = new SecureFileLocation()
                 {
                     SecureFileId = secureFile.Id,
-                    EndpointId = profile.Id,
+                    EndpointId = endpoint.Id,
                     TransferedAt = DateTime.UtcNow
                 };
 
@@ -179,7 +177,7 @@ namespace Broker.Application.SecureStorage.Events
 
             // Success needs at least one new copy and a delete count of 0; for example 3 receiving
             // endpoints with 0 removed gives true.
-            return receivingEndpointsCount > 0 && removedFromEndpointsCount == 0;
+            return receivingEndpoints.Count > 0 && removedFromEndpointsCount == 0;
         }
     }
 }

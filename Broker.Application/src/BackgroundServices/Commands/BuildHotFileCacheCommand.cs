@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Broker.Application.Common.Extensions;
+using Broker.Application.Common.Interfaces;
 using MediatR;
 
 namespace Broker.Application.BackgroundServices.Commands
@@ -14,11 +15,11 @@ namespace Broker.Application.BackgroundServices.Commands
     
     public class BuildHotFileCacheCommandHandler: IRequestHandler<BuildHotFileCacheCommand>
     {
-        private readonly Broker.Application.Common.Interfaces.IApplicationDbContext _dbContext;
-        private readonly Broker.Application.Common.Interfaces.IFileRetriever _fileRetriever;
-        private readonly Broker.Application.Common.Interfaces.IHotCache _hotCache;
+        private readonly IApplicationDbContext _dbContext;
+        private readonly IFileRetriever _fileRetriever;
+        private readonly IHotCache _hotCache;
 
-        public BuildHotFileCacheCommandHandler(Broker.Application.Common.Interfaces.IApplicationDbContext dbContext, Broker.Application.Common.Interfaces.IFileRetriever fileRetriever, Common.Interfaces.IHotCache hotCache)
+        public BuildHotFileCacheCommandHandler(IApplicationDbContext dbContext, IFileRetriever fileRetriever, IHotCache hotCache)
         {
             _dbContext = dbContext;
             _fileRetriever = fileRetriever;

@@ -445,13 +445,10 @@ namespace Broker.Application.Common.Concrete
         /// </summary>
         private byte[] EncryptChunk(byte[] chunk, byte[] publicKey)
         {
-            byte[] encryptedBytes = null;
             using (var rsa = new X509Certificate2(publicKey).GetRSAPublicKey())
             {
-                encryptedBytes = rsa.Encrypt(chunk, RSAEncryptionPadding.OaepSHA256);
+                return rsa.Encrypt(chunk, RSAEncryptionPadding.OaepSHA256);
             }
-
-            return encryptedBytes;
         }
 
         /// <summary>

@@ -492,17 +492,17 @@ namespace Broker.core.Interfaces.Concrete
                 // Update last sync attempt time
                 await UpdateLastSyncAttemptTime(secureFile);
 
-                var endpointsWillAll = new List<string>();
+                var targetEndpoints = new List<string>();
 
                 // A file without a group belongs on every known endpoint. A grouped file belongs
                 // only on that group's members, and the name match ignores case.
                 if (string.IsNullOrEmpty(secureFile.Group))
                 {
-                    endpointsWillAll = endpoints.Select(m => m.ProfileIdentifier).ToList();
+                    targetEndpoints = endpoints.Select(m => m.ProfileIdentifier).ToList();
                 }
                 else
                 {
-                    endpointsWillAll = endpointGroups
+                    targetEndpoints = endpointGroups
                                             .Where(m => m.Group.Name.Equals(secureFile.Group, StringComparison.OrdinalIgnoreCase))
                                             .Select(m => m.Endpoint.ProfileIdentifier).ToList();
                 }
@@ -512,8 +512,8 @@ namespace Broker.core.Interfaces.Concrete
                                         .ToList();
 
                 // Example: target {A,B,C} and stored {B,D} give add {A,C} and remove {D}.
-                var addToEndpoints = endpointsWillAll.Except(actualEndpoints).ToList();
-                var removeFromEndpoints = actualEndpoints.Except(endpointsWillAll).ToList();
+                var addToEndpoints = targetEndpoints.Except(actualEndpoints).ToList();
+                var removeFromEndpoints = actualEndpoints.Except(targetEndpoints).ToList();
 
                 if (!addToEndpoints.Any() && !removeFromEndpoints.Any())
                 {
@@ -858,9 +858,9 @@ namespace Broker.core.Interfaces.Concrete
 
                 // The location row is deleted only after the remote removal returned. Any failure
                 // is logged and swallowed.
-                var storedSecureFile = _secureFileLocations.Read(m => m.SecureFileId.Equals(secureFile.Id) && m.Endpoint.ProfileIdentifier.Equals(profileIdentifier, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                var storedLocation = _secureFileLocations.Read(m => m.SecureFileId.Equals(secureFile.Id) && m.Endpoint.ProfileIdentifier.Equals(profileIdentifier, StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
 
-                await _secureFileLocations.Delete(storedSecureFile.Id);
+                await _secureFileLocations.Delete(storedLocation.Id);
             }
             catch (Exception ex)
             {
